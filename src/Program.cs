@@ -65,7 +65,7 @@ internal static class DesktopBootstrap
             // exact bytes the fixed digest names. The 16 MiB cap matches the serializer's
             // MaxJsonLength.
             if (stream.Length > 16 * 1024 * 1024 ||
-                Hash(stream) != "73c9ad73b85e7836acb91f52808a535b978599f60c481bc5f699bb01794f110e")
+                Hash(stream) != BootstrapIdentity.InventorySha256)
             {
                 throw new InvalidDataException("The application inventory failed verification.");
             }
@@ -173,8 +173,8 @@ internal static class DesktopBootstrap
         {
             // The exact length is checked before hashing, so a resource of the wrong size is
             // rejected without reading the whole stream.
-            if (stream.Length != 175653890L ||
-                Hash(stream) != "5bd59a616fcb44f9d7824ffc10fd5dc099083b93a301473feecdebae56b809cf")
+            if (stream.Length != BootstrapIdentity.ArchiveBytes ||
+                Hash(stream) != BootstrapIdentity.ArchiveSha256)
             {
                 throw new InvalidDataException("The application package failed verification.");
             }
@@ -313,13 +313,13 @@ internal static class DesktopBootstrap
     private static string CachedApplication(Member[] members)
     {
         string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        string root = Path.Combine(local, "JalveTo Software", "Desktop Applications", "power-engine");
+        string root = Path.Combine(local, "JalveTo Software", "Desktop Applications", BootstrapIdentity.ProductId);
         NoLinks(root);
         Directory.CreateDirectory(root);
         NoLinks(root);
         // The cache folder is named after the archive digest, so a different package unpacks into
         // a separate folder.
-        string final = Path.Combine(root, "5bd59a616fcb44f9d7824ffc10fd5dc099083b93a301473feecdebae56b809cf");
+        string final = Path.Combine(root, BootstrapIdentity.ArchiveSha256);
         if (Directory.Exists(final))
         {
             VerifyFolder(final, members);
@@ -397,10 +397,10 @@ internal static class DesktopBootstrap
                 Console.WriteLine(Json.Serialize(new
                 {
                     valid = true,
-                    productName = "JalveTo Power Engine for 8-Bits",
-                    version = "2.3.16",
+                    productName = BootstrapIdentity.ProductName,
+                    version = BootstrapIdentity.Version,
                     entryCount = members.Length,
-                    archiveSha256 = "5bd59a616fcb44f9d7824ffc10fd5dc099083b93a301473feecdebae56b809cf",
+                    archiveSha256 = BootstrapIdentity.ArchiveSha256,
                     cached = false
                 }));
                 return 0;
@@ -411,8 +411,8 @@ internal static class DesktopBootstrap
                 Console.WriteLine(Json.Serialize(new
                 {
                     valid = true,
-                    productName = "JalveTo Power Engine for 8-Bits",
-                    version = "2.3.16",
+                    productName = BootstrapIdentity.ProductName,
+                    version = BootstrapIdentity.Version,
                     entryCount = members.Length,
                     destination = Path.GetFullPath(args[1]),
                     cached = false
@@ -442,7 +442,7 @@ internal static class DesktopBootstrap
                 parts.Add(Quote(arg));
             }
             // Child applies the same name and link checks to the executable path.
-            ProcessStartInfo start = new ProcessStartInfo(Child(application, "PowerEngine.exe"), string.Join(" ", parts))
+            ProcessStartInfo start = new ProcessStartInfo(Child(application, BootstrapIdentity.Executable), string.Join(" ", parts))
             {
                 UseShellExecute = false,
                 WorkingDirectory = application,
@@ -486,7 +486,7 @@ internal static class DesktopBootstrap
             }
             else
             {
-                MessageBox.Show(error.Message, "JalveTo Power Engine for 8-Bits",
+                MessageBox.Show(error.Message, BootstrapIdentity.ProductName,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return 1;
@@ -500,7 +500,7 @@ internal static class BootstrapIdentity
     internal const string ProductName = "JalveTo Power Engine for 8-Bits";
     internal const string Version = "2.3.16";
     internal const string Executable = "PowerEngine.exe";
-    internal const string ArchiveSha256 = "5bd59a616fcb44f9d7824ffc10fd5dc099083b93a301473feecdebae56b809cf";
-    internal const string InventorySha256 = "73c9ad73b85e7836acb91f52808a535b978599f60c481bc5f699bb01794f110e";
-    internal const long ArchiveBytes = 175653890L;
+    internal const string ArchiveSha256 = "9384f6f9a8308326d638fb75709d6a0f3c3da2f6d468fa0d8603601251ce902a";
+    internal const string InventorySha256 = "55a63d4d5752c34f5387f52e4c2500bf18e48424e94db643fe07c25cf81e2e8f";
+    internal const long ArchiveBytes = 2212L;
 }
