@@ -19,12 +19,11 @@ public sealed class LauncherTests : IDisposable
 
     private (int exit, string output, string error) Run(params string[] args)
     {
-        ProcessStartInfo start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Launcher);
-        foreach (string arg in args)
+        ProcessStartInfo start = new ProcessStartInfo("mono", args.Prepend(Launcher))
         {
-            start.ArgumentList.Add(arg);
-        }
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
         start.Environment["XDG_DATA_HOME"] = Path.Combine(temp, "data");
         using Process process = Process.Start(start);
         var error = process.StandardError.ReadToEndAsync();
