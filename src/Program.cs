@@ -62,9 +62,8 @@ internal static class DesktopBootstrap
         using (Stream stream = Resource("desktop-inventory.json"))
         {
             // The inventory is hashed before it is parsed, so the deserializer only ever sees the
-            // exact bytes the fixed digest names. The 16 MiB cap matches the serializer's
-            // MaxJsonLength.
-            if (stream.Length > 16 * 1024 * 1024 ||
+            // exact bytes the fixed digest names. The size cap is the serializer's MaxJsonLength.
+            if (stream.Length > Json.MaxJsonLength ||
                 Hash(stream) != BootstrapIdentity.InventorySha256)
             {
                 throw new InvalidDataException("The application inventory failed verification.");
