@@ -241,8 +241,7 @@ internal static class DesktopBootstrap
         {
             string file = Child(folder, member.path);
             expected.Add(file);
-            FileInfo info = new FileInfo(file);
-            if (!File.Exists(file) || info.Length != member.bytes || HashFile(file) != member.sha256)
+            if (!File.Exists(file) || new FileInfo(file).Length != member.bytes || HashFile(file) != member.sha256)
             {
                 throw new InvalidDataException("An application file changed or is missing: " + member.path);
             }
